@@ -9,15 +9,15 @@ internal partial class Module1
 {
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
-	public unsafe static extern ai* ph(ai* _0, ai* _1);
+	public unsafe static extern basic_string* ph(basic_string* _0, basic_string* _1);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
-	public unsafe static extern void pi(ai* _0);
+	public unsafe static extern void pi(basic_string* _0);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
-	public unsafe static extern sbyte* pj(ai* _0);
+	public unsafe static extern sbyte* pj(basic_string* _0);
 
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -61,12 +61,12 @@ internal partial class Module1
 
 	internal unsafe static sbyte* GetLogicErrorText(logic_error* p)
 	{
-		return pj((ai*)((nint)p + 12));
+		return pj((basic_string*)((nint)p + 12));
 	}
 
 	internal unsafe static sbyte* GetRuntimeErrorText(runtime_error* p)
 	{
-		return pj((ai*)((nint)p + 12));
+		return pj((basic_string*)((nint)p + 12));
 	}
 
 	internal unsafe static char* GetStringWChars(CMagStringWData* p)

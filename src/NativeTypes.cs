@@ -22,7 +22,7 @@ namespace std
 
 	// A std::string: a pointer to its NUL-terminated text at its start, as pj reads it.
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
-	internal struct ai
+	internal struct basic_string
 	{
 	}
 }

@@ -82,7 +82,7 @@ int lstrlenW(const uint16_t *s)
 	return n;
 }
 
-/* The std::string stand-in (ai) holds a pointer to its NUL-terminated text at its start. */
+/* The std::string stand-in (basic_string) holds a pointer to its NUL-terminated text at its start. */
 const char *pj(const char **s)
 {
 	return *s;

@@ -236,13 +236,13 @@ internal partial class Module1
 		// The counter lives 4 bytes into the object, and its critical section 4 bytes past the
 		// count, the same layout InitRefCounted sets up.
 		RefCounter* counter = (RefCounter*)((nint)p + 4);
-		RefCounter* ptr = (RefCounter*)((nint)counter + 4);
-		MagEnterCriticalSection((_RTL_CRITICAL_SECTION*)ptr);
+		_RTL_CRITICAL_SECTION* section = (_RTL_CRITICAL_SECTION*)((nint)counter + 4);
+		MagEnterCriticalSection(section);
 		*(int*)counter = *(int*)counter + 1;
 		// The count is read before leaving the lock so the returned value is the one this call
 		// produced, not one changed by another thread.
 		int result = *(int*)counter;
-		MagLeaveCriticalSection((_RTL_CRITICAL_SECTION*)ptr);
+		MagLeaveCriticalSection(section);
 		return (uint)result;
 	}
 
@@ -275,23 +275,23 @@ internal partial class Module1
 
 	internal unsafe static uint AddRefCounted(RefCounter* p)
 	{
-		RefCounter* ptr = (RefCounter*)((nint)p + 4);
-		MagEnterCriticalSection((_RTL_CRITICAL_SECTION*)ptr);
+		_RTL_CRITICAL_SECTION* section = (_RTL_CRITICAL_SECTION*)((nint)p + 4);
+		MagEnterCriticalSection(section);
 		*(int*)p = *(int*)p + 1;
 		int result = *(int*)p;
-		MagLeaveCriticalSection((_RTL_CRITICAL_SECTION*)ptr);
+		MagLeaveCriticalSection(section);
 		return (uint)result;
 	}
 
 	internal unsafe static uint ReleaseCounted(RefCounter* p)
 	{
-		RefCounter* ptr = (RefCounter*)((nint)p + 4);
-		MagEnterCriticalSection((_RTL_CRITICAL_SECTION*)ptr);
+		_RTL_CRITICAL_SECTION* section = (_RTL_CRITICAL_SECTION*)((nint)p + 4);
+		MagEnterCriticalSection(section);
 		*(int*)p = *(int*)p + -1;
 		// Returns the count after decrementing; this method does not free anything when it reaches
 		// 0, so the caller must act on a 0 result.
 		int result = *(int*)p;
-		MagLeaveCriticalSection((_RTL_CRITICAL_SECTION*)ptr);
+		MagLeaveCriticalSection(section);
 		return (uint)result;
 	}
 

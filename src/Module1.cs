@@ -287,7 +287,7 @@ internal partial class Module1
 	{
 		_RTL_CRITICAL_SECTION* section = (_RTL_CRITICAL_SECTION*)((nint)p + 4);
 		MagEnterCriticalSection(section);
-		*(int*)p = *(int*)p + -1;
+		*(int*)p = *(int*)p - 1;
 		// Returns the count after decrementing; this method does not free anything when it reaches
 		// 0, so the caller must act on a 0 result.
 		int result = *(int*)p;

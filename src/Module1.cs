@@ -17,7 +17,7 @@ internal partial class Module1
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
-	public unsafe static extern sbyte* pj(basic_string* _0);
+	public unsafe static extern sbyte* pj(basic_string* str);
 
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
 	[SuppressUnmanagedCodeSecurity]
@@ -33,23 +33,23 @@ internal partial class Module1
 
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int MagDeleteCriticalSection(_RTL_CRITICAL_SECTION* _0);
+	public unsafe static extern int MagDeleteCriticalSection(_RTL_CRITICAL_SECTION* section);
 
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int MagInitCriticalSection(_RTL_CRITICAL_SECTION* _0);
+	public unsafe static extern int MagInitCriticalSection(_RTL_CRITICAL_SECTION* section);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
-	public unsafe static extern uint MagAppInterface(void* _0, int _1, int _2, void* _3);
+	public unsafe static extern uint MagAppInterface(void* hModule, int action, int arg, void* param);
 
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int MagLeaveCriticalSection(_RTL_CRITICAL_SECTION* _0);
+	public unsafe static extern int MagLeaveCriticalSection(_RTL_CRITICAL_SECTION* section);
 
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int MagEnterCriticalSection(_RTL_CRITICAL_SECTION* _0);
+	public unsafe static extern int MagEnterCriticalSection(_RTL_CRITICAL_SECTION* section);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
@@ -301,7 +301,7 @@ internal partial class Module1
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.Cdecl)]
-	public unsafe static extern void* po(uint _0);
+	public unsafe static extern void* po(uint size);
 
 	[DllImport("kernel32.dll")]
 	[SuppressUnmanagedCodeSecurity]
@@ -309,7 +309,7 @@ internal partial class Module1
 
 	[DllImport("kernel32.dll")]
 	[SuppressUnmanagedCodeSecurity]
-	public unsafe static extern int lstrlenW(char* _0);
+	public unsafe static extern int lstrlenW(char* lpsz);
 
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("<Unknown>", CallingConvention = CallingConvention.ThisCall)]
